@@ -1,0 +1,11 @@
+using System;
+
+namespace ConnectorWFMV3
+{
+	public class FormDataException : Exception
+	{
+		public FormDataException(string message) : base(string.Format("Unable to get the form data field named '{0}' from the http response.", message))
+		{
+		}
+	}
+}
