@@ -7,6 +7,7 @@ using System.Collections.Specialized;
 using Contracts;
 using Contracts.IO;
 using System.Web;
+using System.IO;
 
 namespace ConnectorWFMV3
 {
