@@ -16,7 +16,9 @@ namespace ConnectorWFMV3.Tests
     {
         private const string CODE = "request-code";
         private static readonly string SETTINGS_PATH = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WFMSettings.txt");
+        private static readonly string FILES_FOLDER = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
         private static readonly XeroServer _server = StartServer();
+        private static string _url;
 
         private static XeroServer StartServer()
         {
@@ -24,11 +26,12 @@ namespace ConnectorWFMV3.Tests
             port_finder.Start();
             int port = ((IPEndPoint)port_finder.LocalEndpoint).Port;
             port_finder.Stop();
-            XeroServer server = new XeroServer(port, "client", "secret", CODE, "Demo Company");
+            XeroServer server = new XeroServer(port, "client", "secret", CODE, "Demo Company", "user@example.com", "password", FILES_FOLDER);
             server.Start();
-            string url = "http://127.0.0.1:" + port;
-            Environment.SetEnvironmentVariable("WFM_TOKEN_URL", url + "/connect/token");
-            Environment.SetEnvironmentVariable("WFM_CONNECTIONS_URL", url + "/connections");
+            _url = "http://127.0.0.1:" + port;
+            Environment.SetEnvironmentVariable("WFM_TOKEN_URL", _url + "/connect/token");
+            Environment.SetEnvironmentVariable("WFM_CONNECTIONS_URL", _url + "/connections");
+            Environment.SetEnvironmentVariable("WFM_LOGIN_URL", _url + "/identity/user/login");
             return server;
         }
 
@@ -83,6 +86,37 @@ namespace ConnectorWFMV3.Tests
             Exception expired = Assert.Throws<Exception>(() => LoadAccessSettings("Demo Company", "WFMRequestTokenCode=" + CODE, "WFMAccessToken=old", "WFMTokenExpiry=01/01/2020 10:00:00 AM"));
             Assert.Contains("refresh access token is expired", expired.Message);
             Assert.Contains("'Other Company'", Assert.Throws<Exception>(() => LoadAccessSettings("Other Company", "WFMRequestTokenCode=" + CODE)).Message);
+        }
+
+        [Fact]
+        public void DownloadsFilesAfterOneLogin()
+        {
+            File.WriteAllBytes(Path.Combine(FILES_FOLDER, "a.pdf"), new byte[] { 1, 2, 3 });
+            File.WriteAllText(Path.Combine(FILES_FOLDER, "b.txt"), "second file");
+            WFMWebClient client = new WFMWebClient("user@example.com", "password", new ListLogger());
+
+            foreach (string name in new[] { "a.pdf", "b.txt" })
+            {
+                string path = client.DownloadFile(_url + "/files/" + name);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(FILES_FOLDER, name)), File.ReadAllBytes(path));
+            }
+        }
+
+        [Fact]
+        public void FailedLoginGivesNullAndSkipsLaterDownloads()
+        {
+            File.WriteAllText(Path.Combine(FILES_FOLDER, "c.txt"), "file");
+            ListLogger logger = new ListLogger();
+            WFMWebClient client = new WFMWebClient("user@example.com", "wrong", logger);
+
+            Assert.Null(client.DownloadFile(_url + "/files/c.txt"));
+            Assert.Contains("Login not successful", logger.Messages.Single());
+            Assert.Null(client.DownloadFile(_url + "/files/c.txt"));
+            Assert.Single(logger.Messages.Where(message => message.StartsWith("Error")));
+
+            ListLogger no_user_logger = new ListLogger();
+            Assert.Null(new WFMWebClient("", "password", no_user_logger).DownloadFile(_url + "/files/c.txt"));
+            Assert.Contains("must both be provided", no_user_logger.Messages.Single());
         }
     }
 

@@ -108,10 +108,11 @@ namespace ConnectorWFMV3
                     try
                     {
                         client.AllowRedirect = false;
+                        string login_url = Environment.GetEnvironmentVariable("WFM_LOGIN_URL") ?? LOGIN_URL;
 
-                        string loginpage_htm = client.DownloadString(LOGIN_URL);
+                        string loginpage_htm = client.DownloadString(login_url);
                         NameValueCollection login_form_data = GetFormData(loginpage_htm);
-                        client.UploadValues(LOGIN_URL, login_form_data);
+                        client.UploadValues(login_url, login_form_data);
 
                         bool worfklow_max_cookie_found = false;
                         foreach (Cookie cookie in client.ResponseCookies)
