@@ -112,7 +112,7 @@ namespace ConnectorWFMV3.Tests
             Assert.Null(client.DownloadFile(_url + "/files/c.txt"));
             Assert.Contains("Login not successful", logger.Messages.Single());
             Assert.Null(client.DownloadFile(_url + "/files/c.txt"));
-            Assert.Single(logger.Messages.Where(message => message.StartsWith("Error")));
+            Assert.Single(logger.Messages);
 
             ListLogger no_user_logger = new ListLogger();
             Assert.Null(new WFMWebClient("", "password", no_user_logger).DownloadFile(_url + "/files/c.txt"));
