@@ -4,7 +4,7 @@ namespace ConnectorWFMV3
 {
 	public class FormDataException : Exception
 	{
-		public FormDataException(string message) : base(string.Format("Unable to get the form data field named '{0}' from the http response.", message))
+		public FormDataException(string field_name) : base(string.Format("Unable to get the form data field named '{0}' from the http response.", field_name))
 		{
 		}
 	}
