@@ -114,16 +114,16 @@ namespace ConnectorWFMV3
                         NameValueCollection login_form_data = GetFormData(loginpage_htm);
                         client.UploadValues(login_url, login_form_data);
 
-                        bool worfklow_max_cookie_found = false;
+                        bool workflow_max_cookie_found = false;
                         foreach (Cookie cookie in client.ResponseCookies)
                         {
                             if (cookie.Name.Equals("WorkflowMax", StringComparison.InvariantCultureIgnoreCase))
                             {
-                                worfklow_max_cookie_found = true;
+                                workflow_max_cookie_found = true;
                             }
                         }
 
-                        if (!worfklow_max_cookie_found)
+                        if (!workflow_max_cookie_found)
                         {
                             throw new Exception("Login not successful. Check your connector Username and Password");
                         }
