@@ -43,12 +43,12 @@ namespace ConnectorWFMV3
 
             try
             {
-                string dir_path = Path.Combine(new string[] { TempPathHelper.Instance.TempPath, Guid.NewGuid().ToString() });
+                string dir_path = Path.Combine(TempPathHelper.Instance.TempPath, Guid.NewGuid().ToString());
                 if (!Directory.Exists(dir_path))
                 {
                     Directory.CreateDirectory(dir_path);
                 }
-                string file_path = Path.Combine(new string[] { dir_path, Guid.NewGuid().ToString() });
+                string file_path = Path.Combine(dir_path, Guid.NewGuid().ToString());
                 Login(file_url);
 
                 using (CookiesAwareWebClient client = new CookiesAwareWebClient(_cookie_container))
@@ -181,7 +181,7 @@ namespace ConnectorWFMV3
             var response = (HttpWebResponse)base.GetWebResponse(request);
             if (ErrorOnRedirect)
             {
-                if (response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.Found) { throw new Exception("Received redirect when not allowed"); }
+                if (response.StatusCode == HttpStatusCode.Found) { throw new Exception("Received redirect when not allowed"); }
             }
             ResponseCookies = response.Cookies;
             return response;
